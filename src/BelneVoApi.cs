@@ -230,7 +230,7 @@ public sealed class BelneVoApi : IDisposable
         await Task.Delay(wait);
     }
 
-    ConnectorException TimedOut(string what) => new(ExitCode.Unavailable,
+    internal ConnectorException TimedOut(string what) => new(ExitCode.Unavailable,
         $"The connector's time limit ({_settings.Timeout.TotalSeconds:0} s) ran out during {what}. " +
         "Import the document again: a scan BelneVo has finished is picked up without being read again.");
 
