@@ -19,7 +19,7 @@ public sealed record Settings(string ApiKey, string KeySource, Uri ApiUrl, TimeS
     public TimeSpan RetryCap { get; init; } = TimeSpan.FromSeconds(30);
     public TimeSpan PollInterval { get; init; } = TimeSpan.FromSeconds(2);
 
-    /// <summary>The key's last four characters at most, so a log or a message never shows it whole.</summary>
+    /// <summary>The key's last four characters at most, and no more than half of it, so a log or a message never shows it whole.</summary>
     public string KeyHint => "..." + ApiKey[^Math.Min(4, ApiKey.Length / 2)..];
 
     public static string QueryValue(string value) => Uri.EscapeDataString(value);
