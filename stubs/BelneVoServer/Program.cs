@@ -182,15 +182,8 @@ static byte[] Docx(IReadOnlyList<string> pages)
     return stream.ToArray();
 }
 
-sealed class Document(string id, string account, string filename, string contentType, byte[] content, string idempotencyKey, string hash)
+sealed record Document(string Id, string Account, string Filename, string ContentType, byte[] Content, string IdempotencyKey, string Hash)
 {
-    public string Id => id;
-    public string Account => account;
-    public string Filename => filename;
-    public string ContentType => contentType;
-    public byte[] Content => content;
-    public string IdempotencyKey => idempotencyKey;
-    public string Hash => hash;
     public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
     public string Status { get; set; } = "uploaded";
     public List<string>? Pages { get; set; }
@@ -204,7 +197,7 @@ sealed class Document(string id, string account, string filename, string content
         lock (this)
             return new
             {
-                id, filename, status = Status, page_count = Pages?.Count,
+                id = Id, filename = Filename, status = Status, page_count = Pages?.Count,
                 files = Status == "completed" ? new[] { "copy" } : [],
                 error = Error is var (code, message) ? new { code, message } : null,
                 retryable = Retryable, created_at = CreatedAt,
