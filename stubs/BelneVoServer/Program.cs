@@ -49,9 +49,10 @@ app.MapPost("/v1/documents", async (HttpContext context) =>
     if (form.Files["file"] is not { } file) return Error(400, "FILE_MISSING", "The form has no file.");
     if (!extensions.ContainsKey(file.ContentType ?? ""))
         return Error(415, "UNSUPPORTED_MEDIA_TYPE", $"{file.ContentType} is no PDF, PNG, JPEG or TIFF.");
-    using var content = new MemoryStream();
-    await file.CopyToAsync(content);
-    var hash = Convert.ToHexString(SHA256.HashData(content.ToArray()));
+    using var stream = new MemoryStream();
+    await file.CopyToAsync(stream);
+    var content = stream.ToArray();
+    var hash = Convert.ToHexString(SHA256.HashData(content));
 
     Document document;
     lock (documents)
@@ -62,7 +63,7 @@ app.MapPost("/v1/documents", async (HttpContext context) =>
         if (mine.FirstOrDefault(d => d.Hash == hash) is { } read)
             return Error(409, "ALREADY_READ", $"This file was read before as document {read.Id}.", new { document_id = read.Id });
         document = new Document(Guid.NewGuid().ToString("N"), Account(context), file.FileName, file.ContentType!,
-            content.ToArray(), idempotencyKey, hash);
+            content, idempotencyKey, hash);
         documents.Add(document);
     }
     var answer = document.Json();
