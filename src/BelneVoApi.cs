@@ -206,8 +206,9 @@ public sealed class BelneVoApi : IDisposable
         // The shorter of the request timeout and what the deadline has left: with 30 s and 12 s
         // remaining, the limit is 12 s.
         var limit = timeout < _deadline.Remaining ? timeout : _deadline.Remaining;
-        // With no time left, nothing is sent and the run ends as unavailable.
-        if (limit <= TimeSpan.Zero) throw TimedOut($"{request.Method} {request.RequestUri}");
+        // With no time left, nothing is sent, the request and an upload's file stream are closed,
+        // and the run ends as unavailable.
+        if (limit <= TimeSpan.Zero) using (request) throw TimedOut($"{request.Method} {request.RequestUri}");
         using var cancel = new CancellationTokenSource(limit);
         // Disposing the request in finally also disposes its content, which closes an upload's
         // file stream.
