@@ -92,11 +92,11 @@ public sealed class BelneVoApi : IDisposable
                     // 409 final.
                     var failure = await ReadFailure(response);
                     // The file was already read: follow the document the answer names.
-                    if (failure is { Status: 409, Code: "ALREADY_READ" })
+                    if (failure is { Status: 409, Code: ApiFailure.AlreadyRead })
                         return await AlreadyReadDocument(failure, reserve);
 
                     // An Idempotency-Key still in use is waited out and the upload sent again.
-                    if (failure is { Status: 409, Code: "IDEMPOTENCY_KEY_IN_USE" })
+                    if (failure is { Status: 409, Code: ApiFailure.IdempotencyKeyInUse })
                     {
                         why = $"HTTP {failure.Status} {failure.Code}: {failure.Message}";
                         retryAfter = failure.RetryAfter;
@@ -249,7 +249,7 @@ public sealed class BelneVoApi : IDisposable
         switch (failure)
         {
             // A missing API access is the account's to fix, not a mistyped key.
-            case { Status: 403, Code: "API_ACCESS_NOT_GRANTED" }:
+            case { Status: 403, Code: ApiFailure.AccessNotGranted }:
                 return $"This BelneVo account has no API access ({failure.Code}: {failure.Message}). " +
                        "Write to support@vendor.example to have it restored.";
             // Checked after the 403 case. Other 403s fall through to the generic message.
