@@ -6,7 +6,7 @@ public abstract record Command;
 /// <summary>A call from memoQ: one input path and one output path.</summary>
 public sealed record MemoQCommand(string? InputPath, string? OutputPath) : Command;
 
-/// <summary>Convert one or more conversation backups.</summary>
+/// <summary>Convert one or more scans.</summary>
 public sealed record ConvertCommand(IReadOnlyList<string> Files) : Command;
 
 /// <summary>May BelneVo be used on this machine at all?</summary>
