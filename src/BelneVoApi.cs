@@ -139,8 +139,8 @@ public sealed class BelneVoApi : IDisposable
     // The file is streamed straight off disk, with the content type taken from the upload name.
     static HttpRequestMessage UploadRequest(string path, string uploadName, string idempotencyKey)
     {
-        var image = new StreamContent(File.OpenRead(path));
-        image.Headers.ContentType = new MediaTypeHeaderValue(InputInspector.MediaType(uploadName));
+        var scan = new StreamContent(File.OpenRead(path));
+        scan.Headers.ContentType = new MediaTypeHeaderValue(InputInspector.MediaType(uploadName));
         var form = new MultipartFormDataContent
         {
             // Part headers are written as UTF-8.
@@ -149,7 +149,7 @@ public sealed class BelneVoApi : IDisposable
         form.Add(Field(new StringContent("scan"), "kind"));
         form.Add(Field(new StringContent("false"), "translate"));
         // The file is sent under the upload name, not under the local path.
-        form.Add(Field(image, "file", uploadName));
+        form.Add(Field(scan, "file", uploadName));
 
         return new HttpRequestMessage(HttpMethod.Post, "v1/documents")
         {
